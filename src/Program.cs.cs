@@ -72,7 +72,8 @@ namespace SqlInstance
 
                     lKey = xRegKey + lVersion + @"\Setup";
 
-                    string lPath = "" + Microsoft.Win32.Registry.LocalMachine.OpenSubKey(lKey).GetValue("SQLPath");
+                    // A missing Setup key, as a partial uninstall leaves, gives an empty path too.
+                    string lPath = "" + Microsoft.Win32.Registry.LocalMachine.OpenSubKey(lKey)?.GetValue("SQLPath");
 
                     
                     ExePathWriter.WriteLine(lInstance + "=" + lPath);

@@ -59,11 +59,14 @@ namespace SqlInstance.Tests
         {
             Register(@"SOFTWARE\Microsoft\Microsoft SQL Server\", "MAIN", "MSSQL15.MAIN", @"C:\Sql\Main");
             Register(@"SOFTWARE\Wow6432Node\Microsoft\Microsoft SQL Server\", "OLD", "MSSQL10.OLD", @"C:\Sql\Old");
+            // Listed, but its Setup key is gone: its line has an empty path.
+            Register(@"SOFTWARE\Wow6432Node\Microsoft\Microsoft SQL Server\", "GONE", "MSSQL9.GONE", "");
+            Registry.LocalMachine.DeleteSubKey(@"SOFTWARE\Wow6432Node\Microsoft\Microsoft SQL Server\MSSQL9.GONE\Setup");
 
             Run(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"), "List.txt", "Path.ini");
 
-            Assert.Equal(new[] { "MAIN", "OLD" }, Lines("List.txt"));
-            Assert.Equal(new[] { "[SQLExePath]", @"MAIN=C:\Sql\Main", @"OLD=C:\Sql\Old" }, Lines("Path.ini"));
+            Assert.Equal(new[] { "MAIN", "OLD", "GONE" }, Lines("List.txt"));
+            Assert.Equal(new[] { "[SQLExePath]", @"MAIN=C:\Sql\Main", @"OLD=C:\Sql\Old", "GONE=" }, Lines("Path.ini"));
         }
 
         [Fact]
