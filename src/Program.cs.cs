@@ -27,25 +27,30 @@ namespace SqlInstance
             ListWriter = System.IO.File.CreateText(lSrvList);
             ExePathWriter = System.IO.File.CreateText(lSrvExePath);
 
-            // Every instance=path line below belongs to this single section.
-            ExePathWriter.WriteLine("[SQLExePath]");
+            try
+            {
+                // Every instance=path line below belongs to this single section.
+                ExePathWriter.WriteLine("[SQLExePath]");
 
-            string lRegKey = @"SOFTWARE\Microsoft\Microsoft SQL Server\";
+                string lRegKey = @"SOFTWARE\Microsoft\Microsoft SQL Server\";
 
-            string[] lSqlInst = GetInstanceName(lRegKey + InstanceNameKey);
+                string[] lSqlInst = GetInstanceName(lRegKey + InstanceNameKey);
 
-            WriteToFile(lRegKey, lSqlInst);
+                WriteToFile(lRegKey, lSqlInst);
 
-            // The 32-bit view is read second, so its instances follow the 64-bit ones in both
-            // files; an instance present in both views is written twice.
-            lRegKey = @"SOFTWARE\Wow6432Node\Microsoft\Microsoft SQL Server\";
+                // The 32-bit view is read second, so its instances follow the 64-bit ones in both
+                // files; an instance present in both views is written twice.
+                lRegKey = @"SOFTWARE\Wow6432Node\Microsoft\Microsoft SQL Server\";
 
-            lSqlInst = GetInstanceName(lRegKey + InstanceNameKey);
+                lSqlInst = GetInstanceName(lRegKey + InstanceNameKey);
 
-            WriteToFile(lRegKey, lSqlInst);
-
-            ListWriter.Close();
-            ExePathWriter.Close();
+                WriteToFile(lRegKey, lSqlInst);
+            }
+            finally
+            {
+                ListWriter.Close();
+                ExePathWriter.Close();
+            }
 
         }
 
