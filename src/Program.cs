@@ -73,9 +73,9 @@ namespace SqlInstance
                     // The value under Instance Names\SQL is the instance's folder key name, not a
                     // version; it locates the Setup key below. Concatenating with "" turns a
                     // missing value into an empty string instead of null.
-                    string lVersion = "" + Microsoft.Win32.Registry.LocalMachine.OpenSubKey(lKey).GetValue(lInstance);
+                    string lFolderKey = "" + Microsoft.Win32.Registry.LocalMachine.OpenSubKey(lKey).GetValue(lInstance);
 
-                    lKey = xRegKey + lVersion + @"\Setup";
+                    lKey = xRegKey + lFolderKey + @"\Setup";
 
                     // A missing Setup key, as a partial uninstall leaves, gives an empty path too.
                     string lPath = "" + Microsoft.Win32.Registry.LocalMachine.OpenSubKey(lKey)?.GetValue("SQLPath");
