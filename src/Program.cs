@@ -93,9 +93,7 @@ namespace SqlInstance
         {
             string[] lInstanceNames = null;
 
-            RegistryKey lLocalMachine = Registry.LocalMachine;
-
-            RegistryKey lSqlInstance = lLocalMachine.OpenSubKey(xKey, false);
+            RegistryKey lSqlInstance = Registry.LocalMachine.OpenSubKey(xKey, false);
 
             // An absent key or a key with no values yields null, which WriteToFile skips, so the
             // files then hold only the header.
